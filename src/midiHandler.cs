@@ -67,7 +67,7 @@ public partial class midiHandler : Node
                 // gives 0.5 and 0 gives -1.
                 float pbAdjust = (float)pbVal / 8192 - 1;
                 float pbSOFL = getSoflFromBend(pbAdjust);
-                object[] pbList = {((ITimedObject)arg).TimeAs<MetricTimeSpan>(theTempo).TotalMilliseconds, pbSOFL};
+                object[] pbList = {arg.TimeAs<MetricTimeSpan>(theTempo).TotalMilliseconds, pbSOFL};
                 
                 pbListing.Add(pbList);
             }
@@ -150,7 +150,7 @@ public partial class midiHandler : Node
         var newNote = note.Instantiate() as Node2D;
         // Places the note to the left by distance = ms * bpm * speedFactor / 1000. For example,
         // 2000 ms at 120 bpm with a factor of 1 gives -240.
-        newNote.Translate(new Vector2((-ms) * (float)(bpm) * (float)speedFactor / 1000, 0));
+        newNote.Translate(new Vector2((-ms) * bpm * speedFactor / 1000, 0));
 
         //set values in the note template
         newNote.Set("noteID", noteID); //set the char id in the note
