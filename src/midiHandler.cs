@@ -188,9 +188,7 @@ public partial class midiHandler : Node
 
     public float getSoflFromBend(float bend)
     {
-        float retVal;
         // Exponential scale: bend -1 halves the speed, 0 keeps it, 1 doubles it.
-        retVal = Mathf.Pow(2,(bend));
-        return retVal;
+        return Mathf.Pow(2,bend);
     }
 }
