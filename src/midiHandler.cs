@@ -41,8 +41,6 @@ public partial class midiHandler : Node
         //get notes, which is a filtered IEnumerable of objects (Literally just notes)
         var theNotes = theMidi.GetNotes();
 
-        var tempoChanges = theTempo.GetTempoChanges();
-
         
         int noteCtr = 0;
 

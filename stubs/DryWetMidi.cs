@@ -75,14 +75,6 @@ namespace Melanchall.DryWetMidi.Interaction
     {
         internal long Canonical(long ticks) => MusicalTime.RescaleFromPpq(ticks, TicksPerQuarterNote);
 
-        public IEnumerable<Tempo> GetTempoChanges()
-        {
-            for (long? tick = Map.NextChangeAfter(-1); tick != null; tick = Map.NextChangeAfter(tick.Value))
-            {
-                yield return new Tempo(Map.BpmAtTicks(tick.Value));
-            }
-        }
-
         public Tempo GetTempoAtTime(MidiTimeSpan time) => new Tempo(Map.BpmAtTicks(Canonical(time.Ticks)));
     }
 
